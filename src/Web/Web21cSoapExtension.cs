@@ -297,7 +297,7 @@ namespace SYRIVO.Sdk.Core {
 		/// <param name="response">The SOAP message to verify.</param>
 		/// <returns>Boolean - true if the public keys match false if not.</returns>
 		private bool validateResponse(String response) {
-            bool verified = false;
+            bool verified = this.checkResponse == "false";
             //If the app setting for checkResult does not equal false then
             if (this.checkResponse != "false") {	
                 //Load the SOAP message into an XMLDocument.
