@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
 using SYRIVO.Sdk.Core;
@@ -21,19 +22,20 @@ namespace SYRIVO.Sdk.Core.Tests
 		{
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml(Request);
+			X509Certificate2 cert = CertificateHelper.ApplicationClientCert;
 			KeyInfo kinfo = new KeyInfo();
-			kinfo.AddClause(new KeyInfoX509Data(CertificateHelper.ApplicationClientCert));
+			kinfo.AddClause(new KeyInfoX509Data(cert));
 
 			XmlDSigSigner.SetupSoapHeaders("urn:syrivo:echo/Echo", "http://localhost:8421/sentry/echo", doc, kinfo);
-			SignedXml signer = XmlDSigSigner.GetSignedXML(doc, CertificateHelper.ApplicationClientCert, kinfo);
+			SignedXml signer = XmlDSigSigner.GetSignedXML(doc, cert, kinfo);
 			XmlDSigSigner.RetrieveIDAndSignReference(doc.CreateNavigator(), "Timestamp", Constants.WSUUri, signer);
 			XmlDSigSigner.RetrieveIDAndSignReference(doc.CreateNavigator(), "Body", Constants.SoapUri, signer);
-			string signed = XmlDSigSigner.ComputeAndAddSignature(doc, CertificateHelper.ApplicationClientCert, signer, doc.CreateNavigator());
+			string signed = XmlDSigSigner.ComputeAndAddSignature(doc, cert, signer, doc.CreateNavigator());
 
 			XmlDocument received = new XmlDocument();
 			received.LoadXml(signed);
 			SignedXml verifier = verifierFor(received);
-			Assert.True(verifier.CheckSignature(CertificateHelper.ApplicationClientCert, true));
+			Assert.True(verifier.CheckSignature(cert, true));
 			string[] uris = verifier.SignedInfo.References.Cast<Reference>().Select(r => r.Uri).ToArray();
 			foreach (string name in new[] { "Body", "Timestamp" })
 			{
@@ -42,7 +44,7 @@ namespace SYRIVO.Sdk.Core.Tests
 			}
 
 			received.GetElementsByTagName("text", "urn:syrivo:echo")[0].InnerText = "changed";
-			Assert.False(verifierFor(received).CheckSignature(CertificateHelper.ApplicationClientCert, true));
+			Assert.False(verifierFor(received).CheckSignature(cert, true));
 		}
 
 		[Fact]
