@@ -18,6 +18,11 @@ namespace SYRIVO.Sdk.Core
 		private const int TimestampMinutes = 5;
 
 		/// <summary>
+		/// Format of the UTC times in a Timestamp.
+		/// </summary>
+		private const string TimestampFormat = "yyyy-MM-ddTHH:mm:ssZ";
+
+		/// <summary>
 		/// Puts wsa:Action, wsa:To and wsse:Security (a wsu:Timestamp, a wsse:BinarySecurityToken with the
 		/// certificate of kinfo and, when it is set, the caller's assertion) into soap:Header, and gives
 		/// soap:Body a wsu:Id.
@@ -47,9 +52,9 @@ namespace SYRIVO.Sdk.Core
 			DateTime now = DateTime.UtcNow;
 			XmlElement timestamp = createElement(doc, Constants.WSUPrefixName, Constants.TimestampLocalName, Constants.WSUUri, null);
 			setId(timestamp);
-			timestamp.AppendChild(createElement(doc, Constants.WSUPrefixName, "Created", Constants.WSUUri, now.ToString("yyyy-MM-ddTHH:mm:ssZ")));
+			timestamp.AppendChild(createElement(doc, Constants.WSUPrefixName, "Created", Constants.WSUUri, now.ToString(TimestampFormat)));
 			timestamp.AppendChild(createElement(doc, Constants.WSUPrefixName, "Expires", Constants.WSUUri,
-												now.AddMinutes(TimestampMinutes).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+												now.AddMinutes(TimestampMinutes).ToString(TimestampFormat)));
 			security.AppendChild(timestamp);
 
 			foreach (KeyInfoClause clause in kinfo)
