@@ -107,6 +107,15 @@ namespace SYRIVO.Sdk.Core.Tests
 			XmlNode security = unsecured.GetElementsByTagName("Security", Constants.WSSEUri)[0];
 			security.ParentNode.RemoveChild(security);
 			Assert.Throws<CryptographicException>(() => XmlDSigValidator.validateMessageSignature(server, unsecured));
+			Assert.False(XmlDSigValidator.validateSignedHeaderReferences(unsecured));
+
+			// Another header block, ahead of wsse:Security, carries a signature of its own.
+			XmlDocument twoSignatures = reply();
+			XmlNode header = twoSignatures.GetElementsByTagName("Header", Constants.SoapUri)[0];
+			XmlNode otherSignature = header.PrependChild(twoSignatures.CreateElement("Other")).AppendChild(
+				twoSignatures.GetElementsByTagName("Signature", Constants.DSUri)[0].CloneNode(true));
+			otherSignature.FirstChild.RemoveChild(otherSignature.FirstChild.LastChild);
+			Assert.True(XmlDSigValidator.validateMessageSignature(server, twoSignatures));
 		}
 
 		/// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -26,7 +27,16 @@ namespace SYRIVO.Sdk.Core.Tests
 			KeyInfo kinfo = new KeyInfo();
 			kinfo.AddClause(new KeyInfoX509Data(cert));
 
-			XmlDSigSigner.SetupSoapHeaders("urn:syrivo:echo/Echo", "http://localhost:8421/sentry/echo", doc, kinfo);
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+			try
+			{
+				XmlDSigSigner.SetupSoapHeaders("urn:syrivo:echo/Echo", "http://localhost:8421/sentry/echo", doc, kinfo);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 			SignedXml signer = XmlDSigSigner.GetSignedXML(doc, cert, kinfo);
 			XmlDSigSigner.RetrieveIDAndSignReference(doc.CreateNavigator(), "Timestamp", Constants.WSUUri, signer);
 			XmlDSigSigner.RetrieveIDAndSignReference(doc.CreateNavigator(), "Body", Constants.SoapUri, signer);
@@ -42,6 +52,9 @@ namespace SYRIVO.Sdk.Core.Tests
 				XmlElement element = (XmlElement)received.GetElementsByTagName(name, name == "Body" ? Constants.SoapUri : Constants.WSUUri)[0];
 				Assert.Contains("#" + element.GetAttribute("Id", Constants.WSUUri), uris);
 			}
+
+			string created = received.GetElementsByTagName("Created", Constants.WSUUri)[0].InnerText;
+			Assert.InRange(XmlConvert.ToDateTime(created, XmlDateTimeSerializationMode.Utc), DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
 
 			received.GetElementsByTagName("text", "urn:syrivo:echo")[0].InnerText = "changed";
 			Assert.False(verifierFor(received).CheckSignature(cert, true));

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -52,9 +53,9 @@ namespace SYRIVO.Sdk.Core
 			DateTime now = DateTime.UtcNow;
 			XmlElement timestamp = createElement(doc, Constants.WSUPrefixName, Constants.TimestampLocalName, Constants.WSUUri, null);
 			setId(timestamp);
-			timestamp.AppendChild(createElement(doc, Constants.WSUPrefixName, "Created", Constants.WSUUri, now.ToString(TimestampFormat)));
+			timestamp.AppendChild(createElement(doc, Constants.WSUPrefixName, "Created", Constants.WSUUri, now.ToString(TimestampFormat, CultureInfo.InvariantCulture)));
 			timestamp.AppendChild(createElement(doc, Constants.WSUPrefixName, "Expires", Constants.WSUUri,
-												now.AddMinutes(TimestampMinutes).ToString(TimestampFormat)));
+												now.AddMinutes(TimestampMinutes).ToString(TimestampFormat, CultureInfo.InvariantCulture)));
 			security.AppendChild(timestamp);
 
 			foreach (KeyInfoClause clause in kinfo)

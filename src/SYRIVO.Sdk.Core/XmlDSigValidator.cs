@@ -109,8 +109,8 @@ namespace SYRIVO.Sdk.Core
             //now decode it.
             Byte[] signatureValue = Convert.FromBase64String(s64SignatureValue);
 
-            // Get reference to the <ds:SignedInfo>
-            XmlNode signedInfo = xDoc.GetElementsByTagName("ds:SignedInfo")[0];
+            // Get reference to the <ds:SignedInfo> of the same <ds:Signature>
+            XmlNode signedInfo = ((IHasXmlNode)xNav).GetNode().ParentNode["SignedInfo", Constants.DSUri];
             // Load nodes that current ds:SignedInfo needs to properly get canonicalized
             Hashtable s = RetrieveNameSpaces((XmlElement)signedInfo);
             // Add them to the ds:SignedInfo
@@ -136,7 +136,7 @@ namespace SYRIVO.Sdk.Core
         /// Helper to validate all signed  soap:Header  message references.
         /// </summary>
         /// <param name="xDoc">xDoc to be validated</param>
-        /// <returns>Returns true if all signed references are valid, false otherwise;</returns>
+        /// <returns>Returns true if there are signed references and all are valid, false otherwise;</returns>
         public static bool validateSignedHeaderReferences(XmlDocument xDoc)
         {
             // Validate parameters
@@ -160,7 +160,7 @@ namespace SYRIVO.Sdk.Core
                 valid = validateReferenceHash(CertificateHelper.ApplicationServerCert,
                                                              (XmlElement)xNL[i], xDoc);
             // Return variable
-            return valid;
+            return valid && xNL.Count > 0;
         }
 
         /// <summary>

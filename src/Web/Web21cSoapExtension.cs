@@ -217,6 +217,7 @@ namespace SYRIVO.Sdk.Core {
                         StreamWriter sout = new StreamWriter(this.newStream);
                         sout.Write(xmlMessageContent.InnerXml);
                         sout.Flush();
+                        this.newStream.SetLength(this.newStream.Position);
                         this.newStream.Position = (long)0;
                         break; //End of BEFORE_DESERIALIZE Case
                     //Don't do anything for the AFTER_DESERIALIZE Stage. Everything was done BEFORE_DESERIALIZE.

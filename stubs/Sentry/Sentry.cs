@@ -8,7 +8,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
-using System.Text;
 using System.Threading;
 using System.Xml;
 
@@ -94,8 +93,8 @@ namespace SYRIVO.Sdk.Core.Stubs
 				XmlDocument reply = refusal == null ? echo(request) : refuse(refusal, context.Request.Url.ToString());
 				context.Response.StatusCode = refusal == null ? 200 : 500;
 				context.Response.ContentType = "text/xml; charset=utf-8";
-				byte[] body = new UTF8Encoding(false).GetBytes(reply.OuterXml);
-				context.Response.OutputStream.Write(body, 0, body.Length);
+				// Save indents the reply, as a gateway may format it.
+				reply.Save(context.Response.OutputStream);
 				context.Response.Close();
 			}
 		}
