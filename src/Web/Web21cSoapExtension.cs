@@ -28,13 +28,13 @@ namespace SYRIVO.Sdk.Core {
 		/// Initializes all of the class variables.
 		/// </summary>
 		public Web21cSoapExtension() {
-			this.logIn = ConfigurationManager.AppSettings.Get("logIn");
-			this.logOut = ConfigurationManager.AppSettings.Get("logOut");
-			this.logErr = ConfigurationManager.AppSettings.Get("logErr");
+			this.logIn = ConfigurationManager.AppSettings.Get(Constants.AppConfigLogIn);
+			this.logOut = ConfigurationManager.AppSettings.Get(Constants.AppConfigLogOut);
+			this.logErr = ConfigurationManager.AppSettings.Get(Constants.AppConfigLogError);
             if (string.IsNullOrEmpty(this.logErr)) {
-                this.logErr = "err.log";
+                this.logErr = Constants.LogErrorDefault;
             }
-			this.checkResponse = ConfigurationManager.AppSettings.Get("validateResponse");
+			this.checkResponse = ConfigurationManager.AppSettings.Get(Constants.AppConfigValidateResponse);
 		}
 
 		/// <summary>
@@ -140,10 +140,10 @@ namespace SYRIVO.Sdk.Core {
                         XPathNavigator soapDocNav = xmlMessageContent.CreateNavigator();
 
 						// Sign the necessary SOAP Header Elements.
-						XmlDSigSigner.RetrieveIDAndSignReference(soapDocNav, "Timestamp", 
-                            "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd", signedXML);
-						XmlDSigSigner.RetrieveIDAndSignReference(soapDocNav, "Body", 
-                            "http://schemas.xmlsoap.org/soap/envelope/", signedXML);
+						XmlDSigSigner.RetrieveIDAndSignReference(soapDocNav, Constants.TimestampLocalName, 
+                            Constants.WSUUri, signedXML);
+						XmlDSigSigner.RetrieveIDAndSignReference(soapDocNav, Constants.SoapBodyLocalName, 
+                            Constants.SoapUri, signedXML);
 
                         //Ignore if the UserToken.AssertionNode is null, it was never loaded/initialized.
                         if (UserToken.AssertionNode != null) {
@@ -190,8 +190,8 @@ namespace SYRIVO.Sdk.Core {
 
                         // Gets rid of the the mustUnderstand attribute in the Security Header element to make it compatible
                         // with the Sentry (turns it from a 1 to a 0)
-                        nav.MoveToFollowing("Security", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
-                        if (nav.MoveToAttribute("mustUnderstand", "http://schemas.xmlsoap.org/soap/envelope/")) {
+                        nav.MoveToFollowing(Constants.WSSESecurityLocalName, Constants.WSSEUri);
+                        if (nav.MoveToAttribute("mustUnderstand", Constants.SoapUri)) {
                             nav.InnerXml = "0";
                         }
 
@@ -199,7 +199,7 @@ namespace SYRIVO.Sdk.Core {
                         nav.MoveToRoot();
 
                         // If the SOAP message has the Signed Info element in it then verify the message.
-                        if (nav.MoveToFollowing("SignedInfo", "http://www.w3.org/2000/09/xmldsig#")) {
+                        if (nav.MoveToFollowing("SignedInfo", Constants.DSUri)) {
                             bool verified = this.validateResponse(stringBuilderMessage);
                             if (!verified) {
                                 throw new CryptographicException("Unable to verify response message");
@@ -251,10 +251,10 @@ namespace SYRIVO.Sdk.Core {
         /// <returns>Boolean - true if the FaultDetail or Detail elements are present. False if not present.</returns>
 		private bool isSentryFault(XmlDocument xDoc) {
             XPathNavigator tempNav = xDoc.CreateNavigator();
-            bool moved = tempNav.MoveToFollowing("FaultDetail", "http://www.forumsystems.com/2004/04/soap-fault-detail");
+            bool moved = tempNav.MoveToFollowing("FaultDetail", Constants.FSUri);
             if (!moved) {
                 tempNav.MoveToRoot();
-                moved = tempNav.MoveToFollowing("Detail", "http://www.forumsystems.com/2004/04/soap-fault-detail");
+                moved = tempNav.MoveToFollowing("Detail", Constants.FSUri);
             }
             return moved;
 		}
@@ -374,10 +374,10 @@ namespace SYRIVO.Sdk.Core {
 		/// <param name="MessageContent">The servicing request message.</param>
 		/// <returns>The proper request message.</returns>
 		private string ReplaceNamespaces(string MessageContent) {
-			MessageContent = ReplaceNamespace(MessageContent, "xmlns:wsu=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\"");
-			MessageContent = ReplaceNamespace(MessageContent, "xmlns:wsa=\"http://schemas.xmlsoap.org/ws/2004/08/addressing\"");
-			MessageContent = ReplaceNamespace(MessageContent, "xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\"");
-			MessageContent = ReplaceNamespace(MessageContent, "xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\"");
+			MessageContent = ReplaceNamespace(MessageContent, Constants.WSUNamespace);
+			MessageContent = ReplaceNamespace(MessageContent, Constants.WSANamespace);
+			MessageContent = ReplaceNamespace(MessageContent, Constants.WSSENamespace);
+			MessageContent = ReplaceNamespace(MessageContent, Constants.DSNamespace);
 			return MessageContent;
 		}
 
@@ -389,7 +389,7 @@ namespace SYRIVO.Sdk.Core {
 		/// <returns>The properly namespaced message that the Sentry is expecting.</returns>
 		private string ReplaceNamespace(string MessageContent, string xmlnamespace) {
 			if(!MessageContent.Contains(xmlnamespace)) 
-				return MessageContent.Replace("<soap:Envelope ", "<soap:Envelope  " + xmlnamespace + " ");
+				return MessageContent.Replace(Constants.EnvelopeToBeReplaced, "<soap:Envelope  " + xmlnamespace + " ");
 			return MessageContent;
 		}
 	}
