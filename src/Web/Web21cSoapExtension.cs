@@ -115,7 +115,7 @@ namespace SYRIVO.Sdk.Core {
                     // 1) Sign the SOAP message and place it in the SOAP Header. This is the WS signing part of the process.
                     // 2) Binary Security Token - X509 Certificate/Public Key
                     case SoapMessageStage.AfterSerialize:
-                        this.newStream.Position = (long)0;
+                        this.newStream.Position = 0;
                         // Read the stream and then log the SOAP message if logging is configured via the config file.
                         stringBuilderMessage = new StreamReader(this.newStream).ReadToEnd();
                         this.log(stringBuilderMessage, message.Stage);
@@ -159,13 +159,13 @@ namespace SYRIVO.Sdk.Core {
                         this.log(stringBuilderMessage, message.Stage);
 
                         //Copy the stringbuilder message to the new stream.
-                        this.newStream.Position = (long)0;
+                        this.newStream.Position = 0;
                         StreamWriter swOut = new StreamWriter(this.newStream);
                         swOut.Write(stringBuilderMessage);
                         swOut.Flush();
 
                         //Copy the new stream into old stream, so that the new SOAP message is now on the way back out to the calling client.
-                        this.newStream.Position = (long)0;
+                        this.newStream.Position = 0;
                         this.copy(this.newStream, this.oldStream);
                         break; //End AFTER_SERIALIZE Case.
 
@@ -175,12 +175,11 @@ namespace SYRIVO.Sdk.Core {
                     case SoapMessageStage.BeforeDeserialize:
                         // Copy the original stream into the stringbuilder message so that we can work with it.
                         this.copy(this.oldStream, this.newStream);
-                        this.newStream.Position = (long)0;
+                        this.newStream.Position = 0;
 
                         stringBuilderMessage = new StreamReader(this.newStream).ReadToEnd();
 
                         // Log the received SOAP message if logging is configured via the config file.
-                        string soapMessage = new StreamReader(this.newStream).ReadToEnd();
                         this.log(stringBuilderMessage, message.Stage);
 
                         // Now create an xml document using the received message and create an xml navigator for the top level.
@@ -213,12 +212,12 @@ namespace SYRIVO.Sdk.Core {
                         nav = null;
 						
                         // Copy the SOAP message into the new stream to pass it on up the SOAP chain
-                        this.newStream.Position = (long)0;
+                        this.newStream.Position = 0;
                         StreamWriter sout = new StreamWriter(this.newStream);
                         sout.Write(xmlMessageContent.InnerXml);
                         sout.Flush();
                         this.newStream.SetLength(this.newStream.Position);
-                        this.newStream.Position = (long)0;
+                        this.newStream.Position = 0;
                         break; //End of BEFORE_DESERIALIZE Case
                     //Don't do anything for the AFTER_DESERIALIZE Stage. Everything was done BEFORE_DESERIALIZE.
                     case SoapMessageStage.AfterDeserialize:
@@ -231,13 +230,13 @@ namespace SYRIVO.Sdk.Core {
                 //If the message is in the AFTER_SERIALIZE Stage then copy the new stream contents into the old stream to
                 //pass up the SOAP chain.
 				if (message.Stage == SoapMessageStage.AfterSerialize) {
-					this.newStream.Position = (long)0;
+					this.newStream.Position = 0;
 					this.copy(this.newStream, this.oldStream);
 					//If the message is in the BEFORE_DESERIALIZE Stage then copy the old stream contents into the new stream to
 					//pass up the SOAP chain.
 				} else if (message.Stage == SoapMessageStage.BeforeDeserialize) {
 					this.copy(this.oldStream, this.newStream);
-					this.newStream.Position = (long)0;
+					this.newStream.Position = 0;
 
 				}
 			} //End IF containsKey
