@@ -28,13 +28,13 @@ namespace SYRIVO.Sdk.Core
             if (result == null)
             {
                 result = getElementWithMatchingAttributeValue(doc,
-                                                              "Body",
-                                                              "http://schemas.xmlsoap.org/soap/envelope/",
+                                                              Constants.SoapBodyLocalName,
+                                                              Constants.SoapUri,
                                                               idValue);
                 if (result == null)
                     result = getElementWithMatchingAttributeValue(doc,
-                                                                  "Timestamp",
-                                                                  "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd",
+                                                                  Constants.TimestampLocalName,
+                                                                  Constants.WSUUri,
                                                                   idValue);
             }
             return result;
