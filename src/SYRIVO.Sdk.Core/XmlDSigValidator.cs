@@ -18,7 +18,7 @@ namespace SYRIVO.Sdk.Core
     {
         /// <summary>
         /// Retrieves any namespace required for a node. Details: 
-        /// http://www.w3.org/TR/2001/REC-xml-c14n-201510020-20010315
+        /// http://www.w3.org/TR/2001/REC-xml-c14n-20010315
         /// </summary>
         /// <param name="xEle">XmlElement in which we are trying to read the Namespaces</param>
         /// <returns>A Hashtable with all the namespaces required for an element</returns>
