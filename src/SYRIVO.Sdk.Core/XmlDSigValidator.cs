@@ -33,7 +33,7 @@ namespace SYRIVO.Sdk.Core
             Hashtable xHash = new Hashtable();
 
             // Recursively go up the XML Tree to inherit all Namespaces
-            XmlNode xParentNode = (XmlNode)xEle;
+            XmlNode xParentNode = xEle;
             while (xParentNode != null)
             {
                 if (xParentNode.NodeType == XmlNodeType.Element && 
@@ -232,8 +232,8 @@ namespace SYRIVO.Sdk.Core
         {
             // Validate parameters
             ParameterValidation.Validate("xDoc", xDoc);
-            ParameterValidation.Validate("attributeName", (string)attributeName);
-            ParameterValidation.Validate("attributeValue", (string)attributeValue);
+            ParameterValidation.Validate("attributeName", attributeName);
+            ParameterValidation.Validate("attributeValue", attributeValue);
 
             // Result
             XmlElement nodeElement = null;
