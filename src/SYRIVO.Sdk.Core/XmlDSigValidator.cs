@@ -148,7 +148,7 @@ namespace SYRIVO.Sdk.Core
             // Create a xml namespace
             XmlNamespaceManager xNsMgr = new XmlNamespaceManager(xDoc.NameTable);
             // Add relevant namespaces
-            xNsMgr.AddNamespace("soap", Constants.SoapUri);
+            xNsMgr.AddNamespace(Constants.SoapPrefixName, Constants.SoapUri);
             xNsMgr.AddNamespace(Constants.WSSEPrefixName, Constants.WSSEUri);
             xNsMgr.AddNamespace(Constants.DSPrefixName, Constants.DSUri);
             // Select all references from the signed info of the soap header signature
