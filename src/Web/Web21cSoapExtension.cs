@@ -388,7 +388,7 @@ namespace SYRIVO.Sdk.Core {
 		/// <returns>The properly namespaced message that the Sentry is expecting.</returns>
 		private string ReplaceNamespace(string MessageContent, string xmlnamespace) {
 			if(!MessageContent.Contains(xmlnamespace)) 
-				return MessageContent.Replace(Constants.EnvelopeToBeReplaced, "<soap:Envelope  " + xmlnamespace + " ");
+				return MessageContent.Replace(Constants.EnvelopeToBeReplaced, Constants.EnvelopeToBeReplaced + " " + xmlnamespace + " ");
 			return MessageContent;
 		}
 	}
